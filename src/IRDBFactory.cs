@@ -13,6 +13,8 @@ namespace irdbProvider
     /// </summary>
     public class IRDBFactory : DbProviderFactory
     {
+        public static readonly IRDBFactory Instance = new IRDBFactory();
+
         public override DbConnection CreateConnection()
         {
             return new IRDBConnection();

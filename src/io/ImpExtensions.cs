@@ -23,7 +23,7 @@ namespace irdbProvider.io
     {
       int dataTypeNum = reader.ReadInt32();
       bool isNull = false;
-      if (dataTypeNum > 65536) //NULL exists if larger than non-null version
+      if (dataTypeNum >= 65536) //NULL is the non-null code plus 65536
       {
         dataTypeNum -= 65536;
         isNull = true;
