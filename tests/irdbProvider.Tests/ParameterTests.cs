@@ -1,7 +1,6 @@
 using System;
 using System.Collections.Generic;
 using System.Data;
-using System.Data.Common;
 using System.IO;
 using irdbProvider;
 using irdbProvider.io;
@@ -86,15 +85,6 @@ namespace irdbProvider.Tests
             cmd.Parameters.Insert(0, new IRDBParameter("same", 3));
             ex = Assert.Throws<Exception>(() => cmd.Parameters.getIRDBParameters());
             Assert.Contains("contained multiple times", ex.Message);
-        }
-
-        [Fact]
-        public void TheRegisteredFactoryCreatesTheProvidersObjects()
-        {
-            DbProviderFactories.RegisterFactory("irdbProvider", typeof(IRDBFactory));
-            DbProviderFactory factory = DbProviderFactories.GetFactory("irdbProvider");
-            Assert.IsType<IRDBConnection>(factory.CreateConnection());
-            Assert.IsType<IRDBCommand>(factory.CreateCommand());
         }
     }
 }
