@@ -8,7 +8,9 @@ using System.Net;
 using System.Net.Sockets;
 using System.Threading;
 using irdbProvider.io;
+using System.Text;
 using Microsoft.Data.Sqlite;
+using SQLitePCL;
 
 namespace IrdbStandIn
 {
@@ -43,6 +45,10 @@ namespace IrdbStandIn
         private readonly string password;
         private readonly object sync = new object();
         private readonly Dictionary<string, Database> loaded = new Dictionary<string, Database>();
+        private readonly Dictionary<string, ResultTable> cursors = new Dictionary<string, ResultTable>();
+        private readonly Dictionary<string, string> statements = new Dictionary<string, string>();
+        private readonly InMemoryTable typeNames;
+        private int lastName;
         private TcpListener listener;
 
         public IrdbServer(string dataFolder, string username, string password)
@@ -50,8 +56,8 @@ namespace IrdbStandIn
             this.dataFolder = dataFolder;
             this.username = username;
             this.password = password;
-            // SerialWriter packs codes with the bit masks that InMemoryTable sets up.
-            new InMemoryTable(0);
+            // Also sets up the bit masks with which SerialWriter packs codes.
+            typeNames = new InMemoryTable(0);
         }
 
         /// <summary>
@@ -205,6 +211,139 @@ namespace IrdbStandIn
                 case InMemoryProtocol.LIST_DBS:
                     WriteNames(writer, ScriptNames());
                     break;
+                case InMemoryProtocol.LIST_FIELDS:
+                {
+                    string db = reader.ReadString();
+                    string table = reader.ReadString();
+                    ResultTable fields = Query(db, "SELECT * FROM \"" + table.Replace("\"", "\"\"") + "\"", new SqliteParameter[0]);
+                    Ok(writer);
+                    writer.Write(fields.Names.Length);
+                    for (int i = 0; i < fields.Names.Length; i++)
+                    {
+                        InMemoryColumnBase column = fields.Column(i, 0, fields.Rows.Count);
+                        writer.Write(fields.Names[i]);
+                        writer.Write((byte)typeNames.convertDataTypeToEnum(fields.Types[i]));
+                        writer.Write(column.getColumnWidth());
+                        writer.Write(column.getPrecision());
+                    }
+                    break;
+                }
+                case InMemoryProtocol.ISLOADINGV2:
+                {
+                    string db = reader.ReadString();
+                    Ok(writer);
+                    lock (sync) writer.Write((int)(loaded.ContainsKey(db) ? LoadStatus.LOADED : LoadStatus.NOT_LOADED));
+                    break;
+                }
+                case InMemoryProtocol.LIST_DBS_DETAILED:
+                    lock (sync) WriteDetails(writer);
+                    break;
+                case InMemoryProtocol.DELETE_DB:
+                {
+                    string db = reader.ReadString();
+                    lock (sync)
+                    {
+                        if (!File.Exists(ScriptPath(db)))
+                        {
+                            throw new FileNotFoundException("Database " + db + " does not exist.");
+                        }
+                        Unload(db);
+                        File.Delete(ScriptPath(db));
+                    }
+                    Ok(writer);
+                    break;
+                }
+                case InMemoryProtocol.CREATE_CURSOR:
+                {
+                    string db = reader.ReadString();
+                    string sql = reader.ReadString();
+                    OpenCursor(writer, Query(db, sql, new SqliteParameter[0]));
+                    break;
+                }
+                case InMemoryProtocol.FETCH_FROM_CURSOR:
+                {
+                    string db = reader.ReadString();
+                    string cursor = reader.ReadString();
+                    int start = reader.ReadInt32();
+                    int end = reader.ReadInt32();
+                    ResultTable table = Named(cursors, db, cursor, "cursor");
+                    start = Math.Clamp(start, 0, table.Rows.Count);
+                    Ok(writer);
+                    table.Write(writer, start, Math.Clamp(end, start, table.Rows.Count), false);
+                    break;
+                }
+                case InMemoryProtocol.CLOSE_CURSOR:
+                case InMemoryProtocol.DROP_STATEMENT:
+                {
+                    string db = reader.ReadString();
+                    string name = reader.ReadString();
+                    lock (sync)
+                    {
+                        if (request == InMemoryProtocol.CLOSE_CURSOR)
+                        {
+                            Named(cursors, db, name, "cursor");
+                            cursors.Remove(name);
+                        }
+                        else
+                        {
+                            Named(statements, db, name, "statement");
+                            statements.Remove(name);
+                        }
+                    }
+                    Ok(writer);
+                    break;
+                }
+                case InMemoryProtocol.PREPARE_STATEMENT:
+                {
+                    string db = reader.ReadString();
+                    string sql = NumberMarks(reader.ReadString());
+                    lock (sync)
+                    {
+                        SqliteConnection connection = Connection(db);
+                        if (raw.sqlite3_prepare_v2(connection.Handle, sql, out sqlite3_stmt statement) != raw.SQLITE_OK)
+                        {
+                            throw new InvalidOperationException(raw.sqlite3_errmsg(connection.Handle).utf8_to_string());
+                        }
+                        using (statement)
+                        {
+                            string name = "statement" + ++lastName;
+                            statements[name] = sql;
+                            string[] names = new string[raw.sqlite3_column_count(statement)];
+                            string[] declared = new string[names.Length];
+                            for (int i = 0; i < names.Length; i++)
+                            {
+                                names[i] = raw.sqlite3_column_name(statement, i).utf8_to_string();
+                                declared[i] = raw.sqlite3_column_decltype(statement, i).utf8_to_string();
+                            }
+                            Ok(writer);
+                            writer.Write(name);
+                            writer.Write(raw.sqlite3_bind_parameter_count(statement));
+                            new ResultTable(names, declared).Write(writer, 0, 0, true);
+                        }
+                    }
+                    break;
+                }
+                case InMemoryProtocol.STATEMENT_EXECUTE:
+                case InMemoryProtocol.STATEMENT_CREATE_CURSOR:
+                {
+                    string db = reader.ReadString();
+                    string name = reader.ReadString();
+                    SqliteParameter[] parameters = new SqliteParameter[reader.ReadInt32()];
+                    for (int i = 0; i < parameters.Length; i++)
+                    {
+                        parameters[i] = new SqliteParameter("?" + (i + 1), reader.ReadString());
+                    }
+                    ResultTable table = Query(db, Named(statements, db, name, "statement"), parameters);
+                    if (request == InMemoryProtocol.STATEMENT_EXECUTE)
+                    {
+                        WriteTable(writer, table);
+                    }
+                    else
+                    {
+                        OpenCursor(writer, table);
+                    }
+                    break;
+                }
                 default:
                     return false;
             }
@@ -229,6 +368,93 @@ namespace IrdbStandIn
             foreach (string name in names)
             {
                 writer.Write(name);
+            }
+        }
+
+        private void OpenCursor(BinaryWriterArray writer, ResultTable table)
+        {
+            string name;
+            lock (sync)
+            {
+                name = "cursor" + ++lastName;
+                cursors[name] = table;
+            }
+            Ok(writer);
+            writer.Write(name);
+            table.Write(writer, 0, table.Rows.Count, true);
+        }
+
+        /// <summary>
+        /// The cursor or statement of that name, on a database that is loaded.
+        /// </summary>
+        private T Named<T>(Dictionary<string, T> names, string db, string name, string kind)
+        {
+            lock (sync)
+            {
+                Connection(db);
+                if (!names.TryGetValue(name, out T named))
+                {
+                    throw new KeyNotFoundException("No " + kind + " named " + name + ".");
+                }
+                return named;
+            }
+        }
+
+        /// <summary>
+        /// Numbers the ? marks outside quotes (?1, ?2, ...), so that the strings sent bind to them
+        /// in order.
+        /// </summary>
+        private static string NumberMarks(string sql)
+        {
+            StringBuilder numbered = new StringBuilder();
+            char quote = '\0';
+            int marks = 0;
+            foreach (char c in sql)
+            {
+                numbered.Append(c);
+                if (quote != '\0')
+                {
+                    quote = c == quote ? '\0' : quote;
+                }
+                else if (c == '\'' || c == '"')
+                {
+                    quote = c;
+                }
+                else if (c == '?')
+                {
+                    numbered.Append(++marks);
+                }
+            }
+            return numbered.ToString();
+        }
+
+        /// <summary>
+        /// Every script: its load status, when it was loaded and the script's time and size then,
+        /// the database's size in memory, and the script's time and size now.
+        /// </summary>
+        private void WriteDetails(BinaryWriterArray writer)
+        {
+            string[] names = ScriptNames();
+            Ok(writer);
+            writer.Write(names.Length);
+            foreach (string name in names)
+            {
+                FileInfo script = new FileInfo(ScriptPath(name));
+                long size = 0;
+                if (loaded.TryGetValue(name, out Database database))
+                {
+                    using SqliteCommand command = database.Connection.CreateCommand();
+                    command.CommandText = "SELECT page_count * page_size FROM pragma_page_count(), pragma_page_size()";
+                    size = (long)command.ExecuteScalar();
+                }
+                writer.Write(name);
+                writer.Write((int)(database == null ? LoadStatus.NOT_LOADED : LoadStatus.LOADED));
+                writer.Write((database == null ? new DateTime() : database.FileTime).ToBinary());
+                writer.Write((database == null ? new DateTime() : database.LoadedTime).ToBinary());
+                writer.Write(database == null ? 0 : database.FileSize);
+                writer.Write(size);
+                writer.Write(script.LastWriteTimeUtc.ToBinary());
+                writer.Write(script.Length);
             }
         }
 
