@@ -179,7 +179,7 @@ namespace IrdbStandIn
                 {
                     string db = reader.ReadString();
                     string sql = reader.ReadString();
-                    WriteTable(writer, Query(db, sql, new SqliteParameter[0]));
+                    WriteTable(writer, Query(db, sql));
                     break;
                 }
                 case InMemoryProtocol.EXECUTE_WITH_PARAMS:
@@ -204,7 +204,7 @@ namespace IrdbStandIn
                 case InMemoryProtocol.LIST_TABLES:
                 {
                     string db = reader.ReadString();
-                    ResultTable tables = Query(db, "SELECT name FROM sqlite_master WHERE type = 'table' AND name NOT LIKE 'sqlite%' ORDER BY name", new SqliteParameter[0]);
+                    ResultTable tables = Query(db, "SELECT name FROM sqlite_master WHERE type = 'table' AND name NOT LIKE 'sqlite%' ORDER BY name");
                     WriteNames(writer, tables.Rows.Select(row => (string)row[0]).ToArray());
                     break;
                 }
@@ -215,7 +215,7 @@ namespace IrdbStandIn
                 {
                     string db = reader.ReadString();
                     string table = reader.ReadString();
-                    ResultTable fields = Query(db, "SELECT * FROM \"" + table.Replace("\"", "\"\"") + "\"", new SqliteParameter[0]);
+                    ResultTable fields = Query(db, "SELECT * FROM \"" + table.Replace("\"", "\"\"") + "\"");
                     Ok(writer);
                     writer.Write(fields.Names.Length);
                     for (int i = 0; i < fields.Names.Length; i++)
@@ -257,7 +257,7 @@ namespace IrdbStandIn
                 {
                     string db = reader.ReadString();
                     string sql = reader.ReadString();
-                    OpenCursor(writer, Query(db, sql, new SqliteParameter[0]));
+                    OpenCursor(writer, Query(db, sql));
                     break;
                 }
                 case InMemoryProtocol.FETCH_FROM_CURSOR:
@@ -513,7 +513,7 @@ namespace IrdbStandIn
             return database.Connection;
         }
 
-        private ResultTable Query(string db, string sql, SqliteParameter[] parameters)
+        private ResultTable Query(string db, string sql, params SqliteParameter[] parameters)
         {
             lock (sync)
             {
