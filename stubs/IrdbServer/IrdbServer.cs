@@ -6,9 +6,9 @@ using System.IO;
 using System.Linq;
 using System.Net;
 using System.Net.Sockets;
+using System.Text;
 using System.Threading;
 using irdbProvider.io;
-using System.Text;
 using Microsoft.Data.Sqlite;
 using SQLitePCL;
 
