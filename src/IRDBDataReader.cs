@@ -247,6 +247,10 @@ namespace irdbProvider
             {
                 return DateTime.FromOADate((double)resultTable.getData(currentRow, ordinal));
             }
+            if (column.getDataType() == "System.Byte[]")
+            {
+                return ((ByteArray)resultTable.getData(currentRow, ordinal)).bytes;
+            }
             return resultTable.getData(currentRow, ordinal);
         }
 

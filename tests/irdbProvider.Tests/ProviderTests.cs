@@ -98,7 +98,7 @@ namespace irdbProvider.Tests
             Assert.Equal(9000000001L, reader.GetInt64(11));
             Assert.Equal("first order", reader["NOTE"]);
             Assert.Equal(new DateTime(2021, 3, 4, 9, 30, 0), reader["joined"]);
-            Assert.Equal(new byte[] { 0xCA, 0xFE }, ((irdbProvider.io.ByteArray)reader[13]).bytes);
+            Assert.Equal(new byte[] { 0xCA, 0xFE }, Assert.IsType<byte[]>(reader[13]));
             Assert.Throws<Exception>(() => reader["nosuch"]);
 
             Assert.True(reader.Read());
@@ -205,7 +205,7 @@ namespace irdbProvider.Tests
         public void AdapterFillsADataSet()
         {
             IRDBConnection conn = Open("database=sample");
-            IRDBDataAdapter adapter = new IRDBDataAdapter(Command(conn, "SELECT id, name, joined, credit FROM customers ORDER BY id"));
+            IRDBDataAdapter adapter = new IRDBDataAdapter(Command(conn, "SELECT c.id, c.name, c.joined, c.credit, o.label FROM customers c LEFT JOIN orders o ON o.customer_id = c.id AND o.id <> 11 ORDER BY c.id"));
             DataSet dataSet = new DataSet();
             Assert.Equal(1, adapter.Fill(dataSet));
             DataTable table = dataSet.Tables[0];
@@ -213,6 +213,8 @@ namespace irdbProvider.Tests
             Assert.Equal("Grace Hopper", table.Rows[2]["name"]);
             Assert.Equal(new DateTime(2022, 11, 20, 14, 0, 0), table.Rows[1]["joined"]);
             Assert.Equal(DBNull.Value, table.Rows[3]["credit"]);
+            Assert.Equal(new byte[] { 0xCA, 0xFE }, table.Rows[0]["label"]);
+            Assert.Equal(DBNull.Value, table.Rows[1]["label"]);
             conn.Close();
         }
 
