@@ -356,6 +356,10 @@ namespace irdbProvider
                 {
                     return DateTime.FromOADate((double)column.getValueObj(currentRow));
                 }
+                if (column.getDataType() == "System.Byte[]")
+                {
+                    return ((ByteArray)column.getValueObj(currentRow)).bytes;
+                }
                 return column.getValueObj(currentRow);
             }
         }

@@ -99,6 +99,7 @@ namespace irdbProvider.Tests
             Assert.Equal("first order", reader["NOTE"]);
             Assert.Equal(new DateTime(2021, 3, 4, 9, 30, 0), reader["joined"]);
             Assert.Equal(new byte[] { 0xCA, 0xFE }, Assert.IsType<byte[]>(reader[13]));
+            Assert.Equal(new byte[] { 0xCA, 0xFE }, Assert.IsType<byte[]>(reader["label"]));
             Assert.Throws<Exception>(() => reader["nosuch"]);
 
             Assert.True(reader.Read());
