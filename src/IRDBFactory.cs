@@ -737,6 +737,10 @@ namespace irdbProvider
                             {
                                 variablevalue.setValueRaw((float)objectvalue);
                             }
+                            else if (objectvalue is Int64)
+                            {
+                                variablevalue.setValueRaw((Int64)objectvalue);
+                            }
                             else if (objectvalue is string)
                             {
                                 double parsedvalue = 0;

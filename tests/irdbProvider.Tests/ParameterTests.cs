@@ -47,6 +47,7 @@ namespace irdbProvider.Tests
             cmd.Parameters.Add("noDate", DbType.DateTime).Value = DBNull.Value;
             cmd.Parameters.Add("parsed", DbType.Int32).Value = "17";
             cmd.Parameters.Add("narrowed", DbType.Int32).Value = 3.9;
+            cmd.Parameters.Add("widened", DbType.Double).Value = 7L;
 
             List<ImpVar> read = SendAndReadBack(cmd.Parameters);
 
@@ -63,6 +64,7 @@ namespace irdbProvider.Tests
             Assert.Equal(ImpDataTypes.DATETIME, read[8].getDataType());
             Assert.Equal(17, read[9].getValue());
             Assert.Equal(3, read[10].getValue());
+            Assert.Equal(7.0, read[11].getValue());
         }
 
         [Fact]
