@@ -2,6 +2,7 @@ namespace irdbProvider.io
 {
   using System;
   using System.IO;
+  using System.Runtime.InteropServices;
   using System.Text;
   
   /// <summary>
@@ -45,10 +46,9 @@ namespace irdbProvider.io
         if( Min > bufferSize / intSize )
           Min = bufferSize / intSize;
         
-        // Read may return fewer bytes than asked, so this loops until the chunk is full. Read
-        // returns 0 at end of stream, so a short stream makes this loop forever.
-        for(int j = 0; j < Min * intSize;)
-          j += Read(buffer, j, Min * intSize - j);
+        // Read may return fewer bytes than asked, so ReadExactly loops until the chunk is full. A
+        // stream that ends first throws EndOfStreamException.
+        ReadExactly(buffer.AsSpan(0, Min * intSize));
         
         // Chooses the element-index route once the chunk's end passes the byte-offset limit.
         // Earlier chunks use the faster direct byte copy.
@@ -88,8 +88,7 @@ namespace irdbProvider.io
         if( Min > bufferSize / shortSize )
           Min = bufferSize / shortSize;
         
-        for(int j = 0; j < Min * shortSize;)
-          j += Read(buffer, j, Min * shortSize - j);
+        ReadExactly(buffer.AsSpan(0, Min * shortSize));
         
         if(baseValue + Min > maxArraySize)
         {
@@ -124,8 +123,7 @@ namespace irdbProvider.io
         if( Min > bufferSize / longSize )
           Min = bufferSize / longSize;
         
-        for(int j = 0; j < Min * longSize;)
-          j += Read(buffer, j, Min * longSize - j);
+        ReadExactly(buffer.AsSpan(0, Min * longSize));
         
         if(baseValue + Min > maxArraySize)
         {
@@ -161,8 +159,7 @@ namespace irdbProvider.io
         if( Min > bufferSize / doubleSize )
           Min = bufferSize / doubleSize;
         
-        for(int j = 0; j < Min * doubleSize;)
-          j += Read(buffer, j, Min * doubleSize - j);
+        ReadExactly(buffer.AsSpan(0, Min * doubleSize));
 
         if(baseValue + Min > maxArraySize)
         {
@@ -196,8 +193,7 @@ namespace irdbProvider.io
         if( Min > bufferSize / floatSize )
           Min = bufferSize / floatSize;
         
-        for(int j = 0; j < Min * floatSize;)
-          j += Read(buffer, j, Min * floatSize - j);
+        ReadExactly(buffer.AsSpan(0, Min * floatSize));
         
         if(baseValue + Min > maxArraySize)
         {
@@ -212,6 +208,7 @@ namespace irdbProvider.io
       return returnArray;
     }
     
+    // Each decimal is the 16 bytes that BinaryWriter.Write(decimal) gives: lo, mid, hi, flags.
     //SUPPORTS UP TO 2 BILLION ELEMENTS IN ARRAYS
     public decimal [] ReadDecimals(int arraySize, int zeroElements)
     {
@@ -232,17 +229,18 @@ namespace irdbProvider.io
         if( Min > bufferSize / decimalSize )
           Min = bufferSize / decimalSize;
         
-        for(int j = 0; j < Min * decimalSize;)
-          j += Read(buffer, j, Min * decimalSize - j);
+        ReadExactly(buffer.AsSpan(0, Min * decimalSize));
         
         if(baseValue + Min > maxArraySize)
         {
-          Buffer.BlockCopy(buffer, 0, anotherTempArray, 0, Min * decimalSize);
+          for(int k = 0; k < Min; k++)
+            anotherTempArray[k] = new decimal(MemoryMarshal.Cast<byte, int>(buffer.AsSpan(k * decimalSize, decimalSize)));
           Array.Copy(anotherTempArray, 0, returnArray, baseValue, Min);
         }
         else
         {
-          Buffer.BlockCopy(buffer, 0, returnArray , baseValue * decimalSize, Min * decimalSize);//dst
+          for(int k = 0; k < Min; k++)
+            returnArray[baseValue + k] = new decimal(MemoryMarshal.Cast<byte, int>(buffer.AsSpan(k * decimalSize, decimalSize)));
         }
       }
       return returnArray;

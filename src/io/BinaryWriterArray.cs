@@ -3,6 +3,7 @@ namespace irdbProvider.io
   using System;
   using System.Collections.Generic;
   using System.IO;
+  using System.Runtime.InteropServices;
   using System.Text;
   
   /// <summary>
@@ -222,6 +223,7 @@ namespace irdbProvider.io
       }
     }
     
+    // Each decimal is the 16 bytes that BinaryWriter.Write(decimal) gives: lo, mid, hi, flags.
     //SUPPORTS UP TO 2 BILLION ELEMENTS IN ARRAYS
     public void Write(decimal [] numbers, int endEntriesToSkip)
     {
@@ -244,11 +246,13 @@ namespace irdbProvider.io
         if(baseValue + Min > maxArraySize)
         {
           Array.Copy(numbers, baseValue, anotherTempArray, 0, Min);
-          Buffer.BlockCopy(anotherTempArray, 0, buffer, 0, Min * decimalSize);
+          for(int k = 0; k < Min; k++)
+            decimal.GetBits(anotherTempArray[k], MemoryMarshal.Cast<byte, int>(buffer.AsSpan(k * decimalSize, decimalSize)));
         }
         else
         {
-          Buffer.BlockCopy(numbers, baseValue * decimalSize, buffer, 0, Min * decimalSize);
+          for(int k = 0; k < Min; k++)
+            decimal.GetBits(numbers[baseValue + k], MemoryMarshal.Cast<byte, int>(buffer.AsSpan(k * decimalSize, decimalSize)));
         }
         
         Write(buffer, 0, Min * decimalSize);

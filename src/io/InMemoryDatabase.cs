@@ -57,11 +57,10 @@ namespace irdbProvider.io
       // grab the byte array for easier comparison
       byte[] otherBytes = other.bytes;
       
-      // A null byte array sorts after any non-null one. Two null byte arrays also return 1 here,
-      // not 0.
+      // A null byte array sorts after any non-null one, and two null byte arrays are equal.
       if (this.bytes == null)
       {
-        if (other == (ByteArray)null)
+        if (otherBytes == null)
         {
           return 0;
         }
