@@ -110,7 +110,7 @@ namespace irdbProvider.io
 
                     if (name.CompareTo("autotimeout") == 0)
                     {
-                        auto_timeout = value.CompareTo("false") == 0 ? false : false;
+                        auto_timeout = value.CompareTo("false") == 0 ? false : true;
                         continue;
                     }
                 }
@@ -162,7 +162,7 @@ namespace irdbProvider.io
                 netStream.WriteTimeout = writeTimeout * 1000;
             }
 
-            BufferedStream binStream = new BufferedStream(netStream, 100000);
+            BufferedStream binStream = new BufferedStream(windowsAuth ? negotiateStream : netStream, 100000);
 
             writer = new BinaryWriterArray(binStream);
             reader = new BinaryReaderArray(binStream);
@@ -1250,7 +1250,7 @@ namespace irdbProvider.io
                     authenticated = false;
                 }
             }
-            catch (Exception e) { }
+            catch (Exception e) { client.Close(); }
         }
 
         public void Dispose()
