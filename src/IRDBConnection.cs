@@ -25,7 +25,7 @@ namespace irdbProvider
 
         public override void Open()
         {
-            m_state = System.Data.ConnectionState.Open;
+            Close();
             client = new io.irdbcom();
             // Passing false only matters when the connection string has no autotimeout key. An
             // explicit key in the string wins.
@@ -38,8 +38,10 @@ namespace irdbProvider
             }
             if (errors.Length > 0)
             {
+                Close();
                 throw new Exception(errors);
             }
+            m_state = System.Data.ConnectionState.Open;
         }
 
         /// <summary>
