@@ -159,6 +159,10 @@ namespace irdbProvider
             // Gives the first column of the first row. A result with no rows gives DBNull rather
             // than null.
             IRDBDataReader rdr = ((IRDBDataReader)ExecuteDbDataReader(System.Data.CommandBehavior.SingleResult));
+            if (rdr == null)
+            {
+                throw new InvalidOperationException("ExecuteScalar needs CommandText and Connection to be set.");
+            }
             if (rdr.Read())
             {
                 return rdr[0];
