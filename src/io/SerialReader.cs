@@ -123,7 +123,7 @@ namespace irdbProvider.io
 
         /// <summary>
         /// Reads at most IO_BUFFER_SIZE bytes and counts them off bytesLeft, so the last chunk is
-        /// the short remainder. A short read is only logged and the shorter array is returned.
+        /// the short remainder. A stream that ends first throws EndOfStreamException.
         /// </summary>
         private static byte[] readChunk(BinaryReaderArray reader, ref long bytesLeft)
         {
@@ -132,7 +132,7 @@ namespace irdbProvider.io
             byte[] chunk = reader.ReadBytes(size);
             if (chunk.Length != size)
             {
-                Console.WriteLine("Read IN different Amount");
+                throw new System.IO.EndOfStreamException("Read " + chunk.Length + " of " + size + " bytes of a column.");
             }
             return chunk;
         }
