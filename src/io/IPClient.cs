@@ -50,7 +50,7 @@ namespace irdbProvider.io
             //Host=localhost;Port=5060;Username=username;Pwd=password;IRDB=dbname;AutoTimeout=false;
 
             string host = "localhost";
-            ushort port = 5060;
+            ushort port = (ushort)DBConfig.DefaultPort;
             string password = "";
             string username = "default";
             string failoverhost = "";
@@ -170,11 +170,11 @@ namespace irdbProvider.io
             writer.Write(InMemoryDBHost.MAGIC_NUM);
             if (enableTimeOut)
             {//Auto timeout. Disconnect when connection timesout.
-                writer.Write((byte)0);
+                writer.Write((byte)InMemoryProtocol.AUTH);
             }
             else
             {//Never timeout. Keep Client Open
-                writer.Write((byte)15);
+                writer.Write((byte)InMemoryProtocol.AUTH_NO_TIMEOUT);
             }
 
             //Send Username/Password
@@ -239,7 +239,7 @@ namespace irdbProvider.io
             }
 
             writer.Write(InMemoryDBHost.MAGIC_NUM);
-            writer.Write((byte)1);
+            writer.Write((byte)InMemoryProtocol.LOAD);
             writer.Write(dbName);
 
             writer.Flush();
@@ -298,7 +298,7 @@ namespace irdbProvider.io
             }
 
             writer.Write(InMemoryDBHost.MAGIC_NUM);
-            writer.Write((byte)20);
+            writer.Write((byte)InMemoryProtocol.UNLOAD);
             writer.Write(dbName);
 
             writer.Flush();
@@ -351,7 +351,7 @@ namespace irdbProvider.io
             }
 
             writer.Write(InMemoryDBHost.MAGIC_NUM);
-            writer.Write((byte)10);
+            writer.Write((byte)InMemoryProtocol.RELOAD);
             writer.Write(dbName);
 
             writer.Flush();
@@ -408,7 +408,7 @@ namespace irdbProvider.io
             }
 
             writer.Write(InMemoryDBHost.MAGIC_NUM);
-            writer.Write((byte)25);
+            writer.Write((byte)InMemoryProtocol.DELETE_DB);
             writer.Write(dbName);
 
             writer.Flush();
@@ -462,7 +462,7 @@ namespace irdbProvider.io
             }
 
             writer.Write(InMemoryDBHost.MAGIC_NUM);
-            writer.Write((byte)2);
+            writer.Write((byte)InMemoryProtocol.EXECUTE);
             writer.Write(dbName);
             writer.Write(sql); 
             writer.Flush();
@@ -530,11 +530,11 @@ namespace irdbProvider.io
 
             if (isStoredProcedure)
             {
-                writer.Write((byte)36);
+                writer.Write((byte)InMemoryProtocol.EXECUTE_SP_WITH_PARAMS);
             }
             else
             {
-                writer.Write((byte)23);
+                writer.Write((byte)InMemoryProtocol.EXECUTE_WITH_PARAMS);
             }
      
             writer.Write(dbName);
@@ -602,7 +602,7 @@ namespace irdbProvider.io
             }
 
             writer.Write(InMemoryDBHost.MAGIC_NUM);
-            writer.Write((byte)16);
+            writer.Write((byte)InMemoryProtocol.PREPARE_STATEMENT);
             writer.Write(dbName);
             writer.Write(sql);
             writer.Flush();
@@ -659,7 +659,7 @@ namespace irdbProvider.io
             }
 
             writer.Write(InMemoryDBHost.MAGIC_NUM);
-            writer.Write((byte)17);
+            writer.Write((byte)InMemoryProtocol.DROP_STATEMENT);
             writer.Write(dbName);
             writer.Write(statementName);
             writer.Flush();
@@ -715,7 +715,7 @@ namespace irdbProvider.io
             }
 
             writer.Write(InMemoryDBHost.MAGIC_NUM);
-            writer.Write((byte)12);
+            writer.Write((byte)InMemoryProtocol.CREATE_CURSOR);
             writer.Write(dbName);
             writer.Write(sql);
             writer.Flush();
@@ -768,7 +768,7 @@ namespace irdbProvider.io
             }
 
             writer.Write(InMemoryDBHost.MAGIC_NUM);
-            writer.Write((byte)13);
+            writer.Write((byte)InMemoryProtocol.FETCH_FROM_CURSOR);
             writer.Write(databaseName);
             writer.Write(cursorName);
             writer.Write(startRow);
@@ -820,7 +820,7 @@ namespace irdbProvider.io
             }
 
             writer.Write(InMemoryDBHost.MAGIC_NUM);
-            writer.Write((byte)14);
+            writer.Write((byte)InMemoryProtocol.CLOSE_CURSOR);
             writer.Write(databaseName);
             writer.Write(cursorName);
             writer.Flush();
@@ -880,7 +880,7 @@ namespace irdbProvider.io
             }
 
             writer.Write(InMemoryDBHost.MAGIC_NUM);
-            writer.Write((byte)18);
+            writer.Write((byte)InMemoryProtocol.STATEMENT_EXECUTE);
             writer.Write(dbName);
             writer.Write(statementName);
 
@@ -950,7 +950,7 @@ namespace irdbProvider.io
             }
 
             writer.Write(InMemoryDBHost.MAGIC_NUM);
-            writer.Write((byte)19);
+            writer.Write((byte)InMemoryProtocol.STATEMENT_CREATE_CURSOR);
             writer.Write(dbName);
             writer.Write(statementName);
 
@@ -1010,7 +1010,7 @@ namespace irdbProvider.io
             }
 
             writer.Write(InMemoryDBHost.MAGIC_NUM);
-            writer.Write((byte)6);
+            writer.Write((byte)InMemoryProtocol.LIST_TABLES);
             writer.Write(dbName);
             writer.Flush();
 
@@ -1058,7 +1058,7 @@ namespace irdbProvider.io
             }
 
             writer.Write(InMemoryDBHost.MAGIC_NUM);
-            writer.Write((byte)9);
+            writer.Write((byte)InMemoryProtocol.LIST_FIELDS);
             writer.Write(dbName);
             writer.Write(tableName);
             writer.Flush();
@@ -1115,7 +1115,7 @@ namespace irdbProvider.io
             }
 
             writer.Write(InMemoryDBHost.MAGIC_NUM);
-            writer.Write((byte)21);
+            writer.Write((byte)InMemoryProtocol.ISLOADINGV2);
             writer.Write(dbName);
             writer.Flush();
 
@@ -1147,7 +1147,7 @@ namespace irdbProvider.io
             }
 
             writer.Write(InMemoryDBHost.MAGIC_NUM);
-            writer.Write((byte)7);
+            writer.Write((byte)InMemoryProtocol.LIST_DBS);
             writer.Flush();
 
             ushort response = reader.ReadUInt16();
@@ -1184,7 +1184,7 @@ namespace irdbProvider.io
             }
 
             writer.Write(InMemoryDBHost.MAGIC_NUM);
-            writer.Write((byte)22);
+            writer.Write((byte)InMemoryProtocol.LIST_DBS_DETAILED);
             writer.Flush();
 
             ushort response = reader.ReadUInt16();
@@ -1229,7 +1229,7 @@ namespace irdbProvider.io
                 if(opened)
                 {
                     writer.Write(InMemoryDBHost.MAGIC_NUM);
-                    writer.Write((byte)3);
+                    writer.Write((byte)InMemoryProtocol.QUIT);
                     writer.Flush();
 
                     reader.Close();

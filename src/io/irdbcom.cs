@@ -25,7 +25,7 @@ namespace irdbProvider.io
         /// These defaults hold until a parse succeeds. A failed parse leaves them untouched.
         /// </summary>
         private string conn_host = "localhost";
-        private ushort conn_port = 5060;
+        private ushort conn_port = (ushort)DBConfig.DefaultPort;
         private string conn_username = "";
         private string conn_password = "";
         private string conn_database = "";
@@ -73,7 +73,7 @@ namespace irdbProvider.io
         public bool parseConnString(string connString)
         {
             string host = "localhost";
-            ushort port = 5060;
+            ushort port = (ushort)DBConfig.DefaultPort;
             string password = "";
             string database = "";
             string username = "default";
