@@ -141,11 +141,11 @@ namespace irdbProvider.io
     /// </summary>
     public T getValue(int row)
     {
-      if (values < 255)
+      if (values < InMemoryDatabase.BYTE_CUTOFF)
       {
         return xref[this.compiledValuesbyte[row]];
       }
-      else if (values < 65535)
+      else if (values < InMemoryDatabase.USHORT_CUTOFF)
       {
         return xref[this.compiledValuesushort[row]];
       }

@@ -26,7 +26,7 @@ namespace irdbProvider.io
             // Total bits rounded up to whole 16-bit words, or 32-bit words for large columns, as
             // the writer pads. With bitWidth 3 and rowCount 9: 30 bits, (15 + 30) >> 4 = 2 words =
             // 4 bytes.
-            if (valueCount < 65535)
+            if (valueCount < InMemoryDatabase.USHORT_CUTOFF)
             {
                 bytesLeft = ((15L + bitWidth * (rowCount + 1L)) >> 4) << 1;
             }
@@ -35,7 +35,7 @@ namespace irdbProvider.io
                 bytesLeft = ((31L + bitWidth * (rowCount + 1L)) >> 5) << 2;
             }
 
-            if (valueCount < 255)
+            if (valueCount < InMemoryDatabase.BYTE_CUTOFF)
             {
                 byte[] values = new byte[rowCount + 1];
                 for (int row = 0; row <= rowCount; row++)
@@ -66,7 +66,7 @@ namespace irdbProvider.io
                 return;
             }
 
-            if (valueCount < 65535)
+            if (valueCount < InMemoryDatabase.USHORT_CUTOFF)
             {
                 ushort[] values = new ushort[rowCount + 1];
                 for (int row = 0; row <= rowCount; row++)

@@ -26,7 +26,7 @@ namespace irdbProvider.io
             byte[] buffer = new byte[BufferSize];
             ushort word = 0;
 
-            if (valueCount < 255)
+            if (valueCount < InMemoryDatabase.BYTE_CUTOFF)
             {
                 byte[] values = column.getCompiledValuedArraybyte();
                 for (int row = 0; row <= rowCount; row++)
@@ -73,7 +73,7 @@ namespace irdbProvider.io
                     writer.Write(buffer, 0, pos);
                 }
             }
-            else if (valueCount < 65535)
+            else if (valueCount < InMemoryDatabase.USHORT_CUTOFF)
             {
                 ushort[] values = column.getCompiledValuedArrayushort();
                 for (int row = 0; row <= rowCount; row++)
