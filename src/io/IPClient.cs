@@ -196,8 +196,7 @@ namespace irdbProvider.io
                 return;
             }
 
-            byte rspByte = reader.ReadByte();
-            InMemoryProtocol rsp = (InMemoryProtocol)rspByte;
+            InMemoryProtocol rsp = (InMemoryProtocol)reader.ReadByte();
 
             if (rsp == InMemoryProtocol.OK)
             {
@@ -252,8 +251,7 @@ namespace irdbProvider.io
                 return false;
             }
 
-            byte rspByte = reader.ReadByte();
-            InMemoryProtocol rsp = (InMemoryProtocol)rspByte;
+            InMemoryProtocol rsp = (InMemoryProtocol)reader.ReadByte();
 
             if (rsp == InMemoryProtocol.OK)
             {
@@ -311,8 +309,7 @@ namespace irdbProvider.io
                 return false;
             }
 
-            byte rspByte = reader.ReadByte();
-            InMemoryProtocol rsp = (InMemoryProtocol)rspByte;
+            InMemoryProtocol rsp = (InMemoryProtocol)reader.ReadByte();
 
             if (rsp == InMemoryProtocol.OK)
             {
@@ -364,8 +361,7 @@ namespace irdbProvider.io
                 return false;
             }
 
-            byte rspByte = reader.ReadByte();
-            InMemoryProtocol rsp = (InMemoryProtocol)rspByte;
+            InMemoryProtocol rsp = (InMemoryProtocol)reader.ReadByte();
 
             if (rsp == InMemoryProtocol.OK)
             {
@@ -422,8 +418,7 @@ namespace irdbProvider.io
                 return false;
             }
 
-            byte rspByte = reader.ReadByte();
-            InMemoryProtocol rsp = (InMemoryProtocol)rspByte;
+            InMemoryProtocol rsp = (InMemoryProtocol)reader.ReadByte();
 
             if (rsp == InMemoryProtocol.OK)
             {
@@ -458,7 +453,7 @@ namespace irdbProvider.io
             if (dbName == null || dbName.Length == 0)
             {
                 errors = "The database name needs to be specified. You cannot execute a query against a blank database.";
-                return null; ;
+                return null;
             }
 
             writer.Write(InMemoryDBHost.MAGIC_NUM);
@@ -476,8 +471,7 @@ namespace irdbProvider.io
                 return null;
             }
 
-            byte rspByte = reader.ReadByte();
-            InMemoryProtocol rsp = (InMemoryProtocol)rspByte;
+            InMemoryProtocol rsp = (InMemoryProtocol)reader.ReadByte();
 
             if (rsp == InMemoryProtocol.OK)
             {
@@ -523,7 +517,7 @@ namespace irdbProvider.io
             if (dbName == null || dbName.Length == 0)
             {
                 errors = "The database name needs to be specified. You cannot execute a query against a blank database.";
-                return null; ;
+                return null;
             }
 
             writer.Write(InMemoryDBHost.MAGIC_NUM);
@@ -558,8 +552,7 @@ namespace irdbProvider.io
                 return null;
             }
 
-            byte rspByte = reader.ReadByte();
-            InMemoryProtocol rsp = (InMemoryProtocol)rspByte;
+            InMemoryProtocol rsp = (InMemoryProtocol)reader.ReadByte();
 
             if (rsp == InMemoryProtocol.OK)
             {
@@ -598,7 +591,7 @@ namespace irdbProvider.io
             if (dbName == null || dbName.Length == 0)
             {
                 errors = "The database name needs to be specified. You cannot execute a statement against a blank database.";
-                return null; ;
+                return null;
             }
 
             writer.Write(InMemoryDBHost.MAGIC_NUM);
@@ -616,8 +609,7 @@ namespace irdbProvider.io
                 return null;
             }
 
-            byte rspByte = reader.ReadByte();
-            InMemoryProtocol rsp = (InMemoryProtocol)rspByte;
+            InMemoryProtocol rsp = (InMemoryProtocol)reader.ReadByte();
 
             if (rsp == InMemoryProtocol.OK)
             {
@@ -655,7 +647,7 @@ namespace irdbProvider.io
             if (dbName == null || dbName.Length == 0)
             {
                 errors = "The database name needs to be specified. You cannot drop a statement against a blank database.";
-                return false; ;
+                return false;
             }
 
             writer.Write(InMemoryDBHost.MAGIC_NUM);
@@ -673,8 +665,7 @@ namespace irdbProvider.io
                 return false;
             }
 
-            byte rspByte = reader.ReadByte();
-            InMemoryProtocol rsp = (InMemoryProtocol)rspByte;
+            InMemoryProtocol rsp = (InMemoryProtocol)reader.ReadByte();
 
             if (rsp == InMemoryProtocol.OK)
             {
@@ -711,7 +702,7 @@ namespace irdbProvider.io
             if (dbName == null || dbName.Length == 0)
             {
                 errors = "The database name needs to be specified. You cannot create a cursor against a blank database.";
-                return null; ;
+                return null;
             }
 
             writer.Write(InMemoryDBHost.MAGIC_NUM);
@@ -729,8 +720,7 @@ namespace irdbProvider.io
                 return null;
             }
 
-            byte rspByte = reader.ReadByte();
-            InMemoryProtocol rsp = (InMemoryProtocol)rspByte;
+            InMemoryProtocol rsp = (InMemoryProtocol)reader.ReadByte();
 
             if (rsp == InMemoryProtocol.OK)
             {
@@ -764,7 +754,7 @@ namespace irdbProvider.io
 
             if (databaseName == null || databaseName.Length == 0)
             {
-                return null; ;
+                return null;
             }
 
             writer.Write(InMemoryDBHost.MAGIC_NUM);
@@ -783,13 +773,11 @@ namespace irdbProvider.io
                 return null;
             }
 
-            byte rspByte = reader.ReadByte();
-            InMemoryProtocol rsp = (InMemoryProtocol)rspByte;
+            InMemoryProtocol rsp = (InMemoryProtocol)reader.ReadByte();
 
             if (rsp == InMemoryProtocol.OK)
             {
-                InMemoryTable result = new InMemoryTable(reader);
-                return result;
+                return new InMemoryTable(reader);
             }
 
             if (rsp == InMemoryProtocol.ERR)
@@ -816,7 +804,7 @@ namespace irdbProvider.io
             if (databaseName == null || databaseName.Length == 0)
             {
                 errors = "The database name needs to be specified. You cannot close a cursor against a blank database.";
-                return false; ;
+                return false;
             }
 
             writer.Write(InMemoryDBHost.MAGIC_NUM);
@@ -834,8 +822,7 @@ namespace irdbProvider.io
                 return false;
             }
 
-            byte rspByte = reader.ReadByte();
-            InMemoryProtocol rsp = (InMemoryProtocol)rspByte;
+            InMemoryProtocol rsp = (InMemoryProtocol)reader.ReadByte();
 
             if (rsp == InMemoryProtocol.OK)
             {
@@ -901,8 +888,7 @@ namespace irdbProvider.io
                 return null;
             }
 
-            byte rspByte = reader.ReadByte();
-            InMemoryProtocol rsp = (InMemoryProtocol)rspByte;
+            InMemoryProtocol rsp = (InMemoryProtocol)reader.ReadByte();
 
             if (rsp == InMemoryProtocol.OK)
             {
@@ -971,8 +957,7 @@ namespace irdbProvider.io
                 return null;
             }
 
-            byte rspByte = reader.ReadByte();
-            InMemoryProtocol rsp = (InMemoryProtocol)rspByte;
+            InMemoryProtocol rsp = (InMemoryProtocol)reader.ReadByte();
 
             if (rsp == InMemoryProtocol.OK)
             {
@@ -1006,7 +991,7 @@ namespace irdbProvider.io
 
             if (dbName == null || dbName.Length == 0)
             {
-                return null; ;
+                return null;
             }
 
             writer.Write(InMemoryDBHost.MAGIC_NUM);
@@ -1022,8 +1007,7 @@ namespace irdbProvider.io
                 return null;
             }
 
-            byte rspByte = reader.ReadByte();
-            InMemoryProtocol rsp = (InMemoryProtocol)rspByte;
+            InMemoryProtocol rsp = (InMemoryProtocol)reader.ReadByte();
 
             if (rsp == InMemoryProtocol.OK)
             {
@@ -1054,7 +1038,7 @@ namespace irdbProvider.io
 
             if (dbName == null || dbName.Length == 0)
             {
-                return null; ;
+                return null;
             }
 
             writer.Write(InMemoryDBHost.MAGIC_NUM);
@@ -1071,8 +1055,7 @@ namespace irdbProvider.io
                 return null;
             }
 
-            byte rspByte = reader.ReadByte();
-            InMemoryProtocol rsp = (InMemoryProtocol)rspByte;
+            InMemoryProtocol rsp = (InMemoryProtocol)reader.ReadByte();
 
             if (rsp == InMemoryProtocol.OK)
             {
@@ -1111,7 +1094,7 @@ namespace irdbProvider.io
 
             if (dbName == null || dbName.Length == 0)
             {
-                return -1; ;
+                return -1;
             }
 
             writer.Write(InMemoryDBHost.MAGIC_NUM);
@@ -1127,13 +1110,11 @@ namespace irdbProvider.io
                 return -1;
             }
 
-            byte rspByte = reader.ReadByte();
-            InMemoryProtocol rsp = (InMemoryProtocol)rspByte;
+            InMemoryProtocol rsp = (InMemoryProtocol)reader.ReadByte();
 
             if (rsp == InMemoryProtocol.OK)
             {
-                LoadStatus isLoading = (LoadStatus)reader.ReadInt32();
-                return (int)isLoading;
+                return reader.ReadInt32();
             }
 
             return -1;
@@ -1158,8 +1139,7 @@ namespace irdbProvider.io
                 return null;
             }
 
-            byte rspByte = reader.ReadByte();
-            InMemoryProtocol rsp = (InMemoryProtocol)rspByte;
+            InMemoryProtocol rsp = (InMemoryProtocol)reader.ReadByte();
 
             if (rsp == InMemoryProtocol.OK)
             {
@@ -1195,8 +1175,7 @@ namespace irdbProvider.io
                 return null;
             }
 
-            byte rspByte = reader.ReadByte();
-            InMemoryProtocol rsp = (InMemoryProtocol)rspByte;
+            InMemoryProtocol rsp = (InMemoryProtocol)reader.ReadByte();
 
             if (rsp == InMemoryProtocol.OK)
             {
@@ -1256,12 +1235,10 @@ namespace irdbProvider.io
         public void Dispose()
         {
             Dispose(true);
-            return;
         }
         ~IPClient()
         {
             Dispose(false);
-            return;
         }
         protected virtual void Dispose(bool disposing)
         {
