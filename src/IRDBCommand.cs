@@ -145,8 +145,7 @@ namespace irdbProvider
                 throw new Exception("Error, Trying to Execute SQL");
             }
 
-            IRDBDataReader imtdr = new IRDBDataReader(imt);
-            return imtdr;
+            return new IRDBDataReader(imt);
         }
 
         public override int ExecuteNonQuery()

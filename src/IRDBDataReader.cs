@@ -108,8 +108,7 @@ namespace irdbProvider
         /// </summary>
         public override Type GetFieldType(int ordinal)
         {
-            String FieldType = resultTable.getColumn(ordinal).getDataType();
-            return Type.GetType(FieldType);
+            return Type.GetType(resultTable.getColumn(ordinal).getDataType());
         }
 
         public override float GetFloat(int ordinal)

@@ -269,7 +269,7 @@ namespace irdbProvider
 
         public override System.Collections.IEnumerator GetEnumerator()
         {
-            return (System.Collections.IEnumerator)_parameterList.GetEnumerator();
+            return _parameterList.GetEnumerator();
         }
 
         public IRDBParameter Add(string parameterName, DbType parameterType, int parameterSize, string sourceColumn)
@@ -421,7 +421,7 @@ namespace irdbProvider
             {
                 // Names are compared ordinally and case-insensitively, which matches the
                 // dictionary used in getIRDBParameters.
-                if (System.String.Compare(parameterName, ((IRDBParameter)_parameterList[i]).ParameterName, StringComparison.OrdinalIgnoreCase) == 0)
+                if (System.String.Compare(parameterName, _parameterList[i].ParameterName, StringComparison.OrdinalIgnoreCase) == 0)
                     return i;
             }
             return -1;
@@ -682,11 +682,11 @@ namespace irdbProvider
                             {
                                 // A double or float outside the decimal range throws
                                 // OverflowException here.
-                                variablevalue.setValueRaw((decimal)(double)(double)objectvalue);
+                                variablevalue.setValueRaw((decimal)(double)objectvalue);
                             }
                             else if (objectvalue is float)
                             {
-                                variablevalue.setValueRaw((decimal)(float)(float)objectvalue);
+                                variablevalue.setValueRaw((decimal)(float)objectvalue);
                             }
                             else if (objectvalue is Int64)
                             {
@@ -731,7 +731,7 @@ namespace irdbProvider
                             }
                             else if (objectvalue is decimal)
                             {
-                                variablevalue.setValueRaw((double)(double)(decimal)objectvalue);
+                                variablevalue.setValueRaw((double)(decimal)objectvalue);
                             }
                             else if (objectvalue is float)
                             {

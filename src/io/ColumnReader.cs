@@ -13,7 +13,6 @@ namespace irdbProvider.io
     {
       //We could possibly parallelize internals, but that seems to potentially yield less than desirable results
       //especially since the serial readers bulk load the files.
-      int numThreads = Environment.ProcessorCount;
       InMemoryColumnBase col;
 
       string colName = reader.ReadString();

@@ -35,7 +35,6 @@ namespace irdbProvider.io
     }
     
     public ImpVariable() {
-      this.value = value;
     }
     
     public object getValue() {

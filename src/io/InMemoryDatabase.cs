@@ -48,7 +48,7 @@ namespace irdbProvider.io
     public int CompareTo(ByteArray other)
     {
       // With a null argument, returns 0 when this instance's bytes are null and 1 otherwise.
-      if (other == (ByteArray)null)
+      if (other == null)
       {
         if (this.bytes == null ) { return 0; }
         return 1;

@@ -110,8 +110,7 @@ namespace irdbProvider.io
             List<InMemoryColumnBase> colList = new List<InMemoryColumnBase>();
             for (int f = 0; f < columnCount; f++)
             {
-                InMemoryColumnBase col = columns[f];
-                colList.Add(col);
+                colList.Add(columns[f]);
             }
             return colList;
         }
